@@ -1,0 +1,184 @@
+using Calabash.Common;
+using Microsoft.Extensions.Configuration;
+using torsavia.Abstract;
+
+namespace torsavia.Service.Common
+{
+    [Inject (Calabash.Common.LifetimeType.Singleton)]
+    public class NetwrokConfiguration : INetworkConfiguration
+    {
+        public NetwrokConfiguration(IConfiguration config)
+        {
+            // Reads the "App:Api" section. Every sub-block is optional, and a missing block leaves
+            // its properties null.
+            var section = config.GetSection("App:Api");
+            var options = section.Get<ApiObject>(option =>
+            {
+                // ApiObject uses public fields, which these options do not govern. Binding those
+                // fields depends on the configuration binder in use.
+                option.BindNonPublicProperties = true;
+                option.BindPropertiesWithAttribute = true;
+            });
+            if (options != null)
+            {
+                var login = options.login;
+                if (login != null)
+                {
+                    LoginHost = login.host;
+                    LoginGlobalHost = login.gHost;
+
+                    // Path values fall back to "" when absent, but host values can stay null.
+                    LoginSession = login.session ?? "";
+                    LoginImageCode = login.imageCode ?? "";
+                    LoginMessageCode = login.messageCode ?? "";
+
+                    LoginCountries = login.countries ?? "";
+                }
+
+                var user = options.user;
+                if (user != null)
+                {
+                    UserHost = user.host;
+                    UserGlobalHost = user.gHost;
+                    UserInfo = user.userInfo ?? "";
+                }                
+
+                var shop = options.shop;
+                if (shop != null)
+                {
+                    ShopHost = shop.host;
+                    ShopGlobalHost = shop.gHost;
+
+                    AuthoritySingle = shop.authoritySingle ?? "";
+                    AuthorityList = shop.authorityList ?? "";
+
+                    PluginCategory = shop.pluginCategory ?? "";
+                    PluginList = shop.pluginList ?? "";
+                    PluginDetail = shop.pluginDetail ?? "";
+                    PluginTry = shop.tryTrail ?? "";
+                    PluginGoods = shop.goodsList ?? "";
+
+                    CreateOrder = shop.createOrder ?? "";
+                    OrderStatus = shop.orderSatus ?? "";
+
+                    UpdateAuthority = shop.updateAuthority ?? "";
+                    AppConfig = shop.config ?? "";
+
+                    Notice = shop.notice ?? "";
+                }
+
+                var download = options.download;
+                if (download != null) 
+                {
+                    DownloadHost = download.host;
+                    DownloadBeta = download.host + download.beta;
+                    DownloadConfig = download.host + download.config;
+                    DaemonConfig = download.host + download.daemon;
+                }
+
+                var pay = options.pay;
+                if (pay != null)
+                {
+                    PayHost = pay.host;
+
+                    // Same concatenation rule as download. A null host with a present path gives
+                    // just the path.
+                    AliPay = pay.host + pay.ali;
+                    WeChatPay = pay.host + pay.wechat;
+                }
+            }
+        }
+
+        public string LoginHost { get; }
+        public string LoginGlobalHost { get; }
+        public string LoginSession { get; }
+        public string LoginImageCode { get; }
+        public string LoginMessageCode { get; }
+        public string LoginCountries { get; }
+        public string UserHost { get; }
+        public string UserGlobalHost { get; }
+        public string UserInfo { get; }
+
+        public string ShopHost { get; }
+        public string ShopGlobalHost { get; }
+        public string AuthoritySingle { get; }
+        public string AuthorityList { get; }
+        public string PluginCategory { get; }
+        public string PluginList { get; }
+        public string PluginDetail { get; }
+        public string PluginTry { get; }
+        public string PluginGoods { get; }
+        public string CreateOrder { get; }
+        public string OrderStatus { get; }
+        public string UpdateAuthority { get; }
+        public string AppConfig { get; }
+        public string Notice { get; }
+
+        public string DownloadHost { get; }
+        public string DownloadBeta { get; }
+        public string DownloadConfig { get; }
+        public string DaemonConfig { get; }
+
+        public string PayHost { get; }
+        public string AliPay { get; }
+        public string WeChatPay { get; }
+    }
+
+    
+    public class ApiObject {
+        public Login login;
+        public User user;
+        public Shop shop;
+        public Download download;
+        public Pay pay;
+    }
+    
+    public class Login {
+        public string host;
+        public string gHost;
+        public string session;
+        public string imageCode;
+        public string messageCode;
+        public string countries;
+    }
+
+    public class User {
+        public string host;
+        public string gHost;
+        public string userInfo;
+    }
+
+    public class Shop {
+        public string host;
+        public string gHost;
+        public string authoritySingle;
+        public string authorityList;
+        public string pluginCategory;
+        public string pluginList;
+        public string pluginDetail;
+        /// <summary>
+        /// Field names must match the configuration keys exactly, spelling included. tryTrail and
+        /// orderSatus bind only to keys spelled that way.
+        /// </summary>
+        public string tryTrail;
+        public string goodsList;
+        public string createOrder;
+        public string orderSatus;
+        public string updateAuthority;
+        public string config;
+        public string notice;
+    }
+    
+    public class Download {
+        public string host;
+        public string beta;
+        public string config;
+        public string daemon;
+    }
+    
+    public class Pay {
+        public string host;
+        public string ali;
+        public string wechat;
+    }
+}
