@@ -1,8 +1,4 @@
 using Calabash.Common;
-using Calabash.Extensions;
-using Calabash.Log.NLog;
-using Calabash.Messaging.Messages;
-using Calabash.Util.Tasks;
 using Calabash.Util.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -1,4 +1,3 @@
-using Calabash.Extensions;
 using torsavia.Abstract;
 using System;
 using System.Collections.Generic;

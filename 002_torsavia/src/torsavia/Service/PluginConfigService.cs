@@ -6,8 +6,6 @@ using Calabash.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using torsavia.Abstract;
-using OBSPlugin.core.PluginModel;
-using OBSPlugin.core.Service;
 
 namespace torsavia.Service
 {

@@ -5,14 +5,10 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Markup;
 using Calabash.Common;
-using Calabash.Service;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using torsavia.Abstract;
-using torsavia.Update;
 using torsavia.Common;
-using torsavia.Core;
-using torsavia.Helper;
 
 namespace torsavia.Service
 {

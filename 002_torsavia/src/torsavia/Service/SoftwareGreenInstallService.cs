@@ -8,16 +8,8 @@ using System.Windows;
 using System.Windows.Threading;
 using Binding = System.Windows.Data.Binding;
 using Calabash.Common;
-using Calabash.Service;
-using obsslave;
-using obsslave.obs.dto;
-using obsslave.obs.dto.sources;
 using torsavia.Abstract;
 using torsavia.Common;
-using torsavia.Core;
-using torsavia.Helper;
-using torsavia.Model;
-using torsavia.Shop;
 
 namespace torsavia.Service
 {

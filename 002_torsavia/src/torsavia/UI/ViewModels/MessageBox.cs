@@ -1,5 +1,4 @@
 using Calabash.Common;
-using Calabash.Extensions;
 using Calabash.UI;
 using Calabash.UI.Common;
 using torsavia.Abstract;
