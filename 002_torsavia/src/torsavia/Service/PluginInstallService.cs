@@ -83,7 +83,7 @@ namespace torsavia.Service
         /// </summary>
         private void LoadLocalBetaConfig()
         {
-            BetaConfigFilePath = Path.Combine(hostPath, "plugins", "uninstall.json");
+            BetaConfigFilePath = Path.Combine(hostPath, "plugins", "beta.json");
             var jsonData = appHelper.LoadFile(BetaConfigFilePath);
             if (!string.IsNullOrEmpty(jsonData))
             {
@@ -466,6 +466,7 @@ namespace torsavia.Service
             {
                 downloadService.ClearFile(fileUnzipPath);
                 errors = "解压下载到本机的安装包zip文件失败，请稍后重试";
+                return false;
             }
             // 拷贝文件
             var listFileInfos = downloadService.ListAllFiles(fileUnzipPath);
@@ -558,6 +559,10 @@ namespace torsavia.Service
                     else
                     {
                         logger.Debug($"StartCheck {fileyCopyPath} File:{filePath} Is not Same With Cloud File, Need Download!");
+                        lock (abnormalFileList)
+                        {
+                            abnormalFileList.Add(name);
+                        }
                     }
                 }
             });

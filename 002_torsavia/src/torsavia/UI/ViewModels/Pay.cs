@@ -106,6 +106,7 @@ namespace torsavia.UI.ViewModels
                 var codeImg = qRCode.GetGraphic(5);
                 var stream = new MemoryStream();
                 codeImg.Save(stream, ImageFormat.Png);
+                stream.Position = 0;
                 var imageSourceConvert = new System.Windows.Media.ImageSourceConverter();
                 QRCodeSource = (ImageSource)imageSourceConvert.ConvertFrom(stream);
 
