@@ -45,4 +45,9 @@ namespace torsavia.Abstract
         /// </summary>
         bool GetValue(string section, string key, out DateTime value);
     }
+
+    /// <summary>
+    /// The local storage as the shop and report services name it (distribution channel, device id).
+    /// </summary>
+    public interface IChannelStorage : ILocalStorage { }
 }

@@ -22,6 +22,10 @@ namespace torsavia.Abstract
 
         string LoginCountries { get; }
 
+        string LoginToken { get; }
+
+        string LoginClientId { get; }
+
         string UserHost { get; }
 
         string UserGlobalHost { get; }

@@ -14,26 +14,29 @@ using System.Threading;
 
 namespace torsavia.Service
 {
+    [Inject(LifetimeType.Singleton)]
     public class DaemonDownloadService : IDaemonDownloadService
     {
         private readonly ILogger logger;
         private readonly IMessageBus messageBus;
         private readonly INetworkConfiguration networkConfig;
         private readonly INetworkService networkService;
+        private readonly IDownloadService downloadService;
 
-        private readonly string DAEMON_PATH = Path.Combine(
+        internal static readonly string DAEMON_PATH = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "torsavia", "app", "daemon");
         ZipFileModel daemonZip = new ZipFileModel();
         private ManualResetEvent daemonConfigReady = new ManualResetEvent(false);
 
-        public DaemonDownloadService(ILoggerProvider loggerProvider, IMessageBus messageBus, INetworkConfiguration networkConfig, INetworkService networkService)
+        public DaemonDownloadService(ILoggerProvider loggerProvider, IMessageBus messageBus, INetworkConfiguration networkConfig, INetworkService networkService, IDownloadService downloadService)
         {
             this.logger = loggerProvider.GetLogger("DaemonDownloadService");
 
             this.messageBus = messageBus;
             this.networkConfig = networkConfig;
             this.networkService = networkService;
+            this.downloadService = downloadService;
             InitConfig();
         }
 
@@ -89,35 +92,13 @@ namespace torsavia.Service
 
         }
 
-        //获取文件hash
-        private string GetFileHash(string filePath)
-        {
-            try
-            {
-                using (MD5 md5 = MD5.Create())
-                {
-                    using (FileStream fs = new FileStream(filePath, FileMode.Open))
-                    {
-                        var tempHash = md5.ComputeHash(fs);
-                        var hashString = BitConverter.ToString(tempHash).Replace("-", "");
-                        return hashString;
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                logger.Error("GetFileHash " + filePath + " exception: " + ex.Message);
-                return "";
-            }
-        }
-
         //判断对应目录的daemon中的文件是否符合读取.json得到的要求
         public bool IsDaemonRightState()
         {
             var daemonDirectory = new DirectoryInfo(DAEMON_PATH);
             if (daemonDirectory == null || daemonDirectory.Exists == false)
                 return false;
-            var localDaemonAllFiles = ListAllFiles(DAEMON_PATH);
+            var localDaemonAllFiles = downloadService.ListAllFiles(DAEMON_PATH);
             if (localDaemonAllFiles == null || localDaemonAllFiles.Count == 0)
                 return false;
 
@@ -134,7 +115,7 @@ namespace torsavia.Service
             foreach (var file in persionDaemonList)
             {
                 var fileHash = fileList[file.Name].Hash;
-                if (GetFileHash(file.FullName) != fileHash)
+                if (downloadService.GetFileHash(file.FullName) != fileHash)
                     return false;
             }
 
@@ -177,7 +158,7 @@ namespace torsavia.Service
             var url = daemonZip.Zip.Url;
             var path = Path.Combine(tempDirectoryPath, "files.zip");
             var path2 = Path.Combine(tempDirectoryPath, "files");
-            if (!DownloadFile(url, path))
+            if (!downloadService.DownloadFile(url, path))
             {
                 logger.Error("下载daemon zip文件失败！");
                 ClearTempFile(path2);
@@ -185,20 +166,20 @@ namespace torsavia.Service
             }
 
             var Hash = daemonZip.Zip.Hash;
-            if (GetFileHash(path) != Hash)//哈希验证不通过！
+            if (downloadService.GetFileHash(path) != Hash)//哈希验证不通过！
             {
                 logger.Error("下载的daemon zip文件hash值与json文件中的zip hash值不一致！");
                 ClearTempFile(path2);
                 return false;
             }
-            if (!UnzipFile(path, path2))
+            if (!downloadService.UnzipFile(path, path2))
             {
                 logger.Error("解压daemon zip文件失败！");
                 ClearTempFile(path2);
                 return false;
             }
 
-            var fileList = ListAllFiles(path2);
+            var fileList = downloadService.ListAllFiles(path2);
             if (fileList == null || fileList.Count == 0)
             {
                 logger.Error("获取本地daemon zip文件解压后的文件失败！");
@@ -221,14 +202,14 @@ namespace torsavia.Service
             foreach (var file in temp)
             {
                 var fileHash = zipFileList[file.Name].Hash;
-                if (GetFileHash(file.FullName) != fileHash)
+                if (downloadService.GetFileHash(file.FullName) != fileHash)
                 {
                     logger.Error("下载至本地daemon zip中的文件的hash值与json文件zip中的文件的hash值不一致！");
                     ClearTempFile(path2);
                     return false;
                 }
             }
-            if (!CopyFile(path2, DAEMON_PATH))
+            if (!downloadService.CopyFile(path2, DAEMON_PATH))
             {
                 logger.Error("拷贝解压后的daemon zip中的文件失败！");
                 ClearTempFile(path2);
@@ -297,155 +278,10 @@ namespace torsavia.Service
             }
         }
 
-        private bool DownloadFile( string fileUrl, string fileSavedPath)
-        {
-            try
-            {
-                using (var httpClient = networkService.CreateHttpClient())
-                {
-                    var response = httpClient.GetAsync(fileUrl).Result;
-                    if (response.IsSuccessStatusCode)
-                    {
-                        var responseStream = response.Content.ReadAsStreamAsync().Result;
-                        var input = new FileStream(fileSavedPath, FileMode.Create);
-
-                        byte[] buffer = new byte[1024];
-                        int readLength = responseStream.Read(buffer, 0, buffer.Length);
-                        while (readLength > 0)
-                        {
-                            input.Write(buffer, 0, readLength);
-                            readLength = responseStream.Read(buffer, 0, buffer.Length);
-                        }
-
-                        input.Flush();
-                        input.Close();
-                        responseStream.Close();
-                        logger.Info("Download " + fileUrl + " and save to " + fileSavedPath + " success！");
-                        return true;
-                    }
-                    else
-                    {
-                        logger.Error($"Download {fileUrl} Error - StatusCode：{response.StatusCode}");
-                        return false;
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                logger.Error("Download " + fileUrl + " exception: " + ex.Message);
-                return false;
-            }
-        }
-
-        private bool UnzipFile(string zipFilePath, string unzipFolderPath)
-        {
-            try
-            {
-                if (string.IsNullOrEmpty(zipFilePath) ||
-                    string.IsNullOrEmpty(unzipFolderPath))
-                    return false;
-
-                if (!zipFilePath.EndsWith(".zip"))
-                    return false;
-
-                ZipFile.ExtractToDirectory(zipFilePath, unzipFolderPath, true);
-                logger.Info("Extract " + zipFilePath + " to " + unzipFolderPath + " success！");
-                return true;
-            }
-            catch (Exception ex)
-            {
-                logger.Error("Unzip " + zipFilePath + " exception: " + ex.Message);
-                return false;
-            }
-        }
-
-        private bool CopyFile(string sourceFolderPath, string targetFolderPath)
-        {
-            try
-            {
-                if(!Directory.Exists(sourceFolderPath))
-                {
-                    return false;
-                }
-                if (!Directory.Exists(targetFolderPath))
-                {
-                    Directory.CreateDirectory(targetFolderPath);
-                }
-                else
-                {
-                    Directory.Delete(targetFolderPath,true);
-                    Directory.CreateDirectory(targetFolderPath);
-                }
-
-                string[] entryList = Directory.GetFileSystemEntries(sourceFolderPath);
-                foreach(string file in entryList)
-                {
-                    string filePath = Path.Combine(targetFolderPath, Path.GetFileName(file));
-                    if (Directory.Exists(file))
-                    {
-                        CopyFile(file, filePath);
-                    }
-                    else
-                    {
-                        File.Copy(file, filePath, true);
-                    }
-                }
-
-                logger.Info("Copy " + sourceFolderPath + " to " + targetFolderPath + " success！");
-                return true;
-            }
-            catch (Exception ex)
-            {
-                logger.Error("Copy " + sourceFolderPath + " exception: " + ex.Message);
-                return false;
-            }
-        }
-
         private void ClearTempFile(string fileUnzipPath)
         {
-            try
-            {
-                var filePath = fileUnzipPath + ".zip";
-                if (File.Exists(filePath))
-                {
-                    File.Delete(filePath);
-                }
-                if (Directory.Exists(fileUnzipPath))
-                {
-                    Directory.Delete(fileUnzipPath,true);
-                }
-            }
-            catch (Exception ex)
-            {
-                logger.Error("ClearFile " + fileUnzipPath + " exception: " + ex.Message);
-            }
-        }
-
-        private List<FileInfo> ListAllFiles(string folderPath)
-        {
-            DirectoryInfo path = new DirectoryInfo(folderPath);
-            if (path == null || path.Exists == false)
-                return new List<FileInfo>(); ;
-            List<FileInfo> fileList = new List<FileInfo>();
-            ListAllFiles(folderPath, fileList);
-            return fileList;
-        }
-
-        private void ListAllFiles(string folderPath, List<FileInfo> fileList)
-        {
-            DirectoryInfo path = new DirectoryInfo(folderPath);
-            var folders = path.GetDirectories();
-            foreach (var folder in folders)
-            {
-                ListAllFiles(folder.FullName, fileList);
-            }
-            var files = path.GetFiles();
-            foreach (var file in files)
-            {
-                if (file == null)
-                    continue;
-                fileList.Add(file);
-            }
+            downloadService.ClearFile(fileUnzipPath + ".zip");
+            downloadService.ClearFile(fileUnzipPath);
         }
     }
 }

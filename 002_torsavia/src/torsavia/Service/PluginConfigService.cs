@@ -149,7 +149,7 @@ namespace torsavia.Service
         /// Returns null and sets errors to a user-facing message on any failure. On success errors
         /// is "".
         /// </summary>
-        public PluginInstallConfig GetPluginInstallConfig(string pluginId,bool isBeta,out string errors)
+        public object GetPluginInstallConfig(string pluginId,bool isBeta,out string errors)
         {
             errors = "";
             try
@@ -357,7 +357,7 @@ namespace torsavia.Service
         /// or null on a failed request or an exception. updateFiles is never null and stays empty
         /// on failure or when "update_files" is absent.
         /// </summary>
-        public ZipFileModel GetCefConfig(out List<string> updateFiles)
+        public object GetCefConfig(out List<string> updateFiles)
         {
             updateFiles = new List<string>();
             try

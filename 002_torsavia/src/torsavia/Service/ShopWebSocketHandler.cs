@@ -1,4 +1,5 @@
 using Calabash.Common;
+using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using torsavia.Abstract;
@@ -18,7 +19,7 @@ namespace torsavia.Service
     /// converters and handlers.
     /// </summary>
     [Inject(LifetimeType.Singleton)]
-    internal class ShopWebSocketHandler : IWebSocketMessageHandler, IWebSocketService
+    internal class ShopWebSocketHandler : IWebSocketMessageHandler, IWebSocketService, IWebSocketClientProvider, IHostedService
     {
         private readonly IReadOnlyDictionary<string, IWSMessageConverter> messageConverters;
         private readonly IReadOnlyDictionary<string, IWSMessageHander> messageHandlers;

@@ -84,6 +84,7 @@ namespace torsavia.UI
             // 先加载组件
             this.serviceProvider.GetService<ICDNService>();
             this.serviceProvider.GetService<IPluginConfigService>();
+            this.serviceProvider.GetService<IDanmuSessionFactory>();
         }
 
         private DateTime mainWindowCloseTime = DateTime.Now;
@@ -93,7 +94,10 @@ namespace torsavia.UI
             // The app lives beside the host and has no window at first, so it only ends through an
             // explicit Shutdown on host exit or init failure.
             this.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            AppDomain.CurrentDomain.UnhandledException += this.OnUnhandledException;
             this.AddResourceDictionary();
+            this.notifyIcon = this.CreateNotifyIcon();
+            (this.notifyIcon as H.NotifyIcon.TaskbarIcon)?.ForceCreate(false);
             // Every handler here subscribes at priority 9999 except the completion handler, which
             // uses 1; the bus decides what those numbers mean for ordering.
             messageBus.Subscre<ShowPluginDetail>(OnShowPluginDetail, 9999);

@@ -14,10 +14,7 @@ namespace torsavia.Service.Common
             var section = config.GetSection("App:Api");
             var options = section.Get<ApiObject>(option =>
             {
-                // ApiObject uses public fields, which these options do not govern. Binding those
-                // fields depends on the configuration binder in use.
                 option.BindNonPublicProperties = true;
-                option.BindPropertiesWithAttribute = true;
             });
             if (options != null)
             {
@@ -33,6 +30,8 @@ namespace torsavia.Service.Common
                     LoginMessageCode = login.messageCode ?? "";
 
                     LoginCountries = login.countries ?? "";
+                    LoginToken = login.token ?? "";
+                    LoginClientId = login.clientId ?? "";
                 }
 
                 var user = options.user;
@@ -95,6 +94,8 @@ namespace torsavia.Service.Common
         public string LoginImageCode { get; }
         public string LoginMessageCode { get; }
         public string LoginCountries { get; }
+        public string LoginToken { get; }
+        public string LoginClientId { get; }
         public string UserHost { get; }
         public string UserGlobalHost { get; }
         public string UserInfo { get; }
@@ -126,59 +127,61 @@ namespace torsavia.Service.Common
 
     
     public class ApiObject {
-        public Login login;
-        public User user;
-        public Shop shop;
-        public Download download;
-        public Pay pay;
+        public Login login { get; set; }
+        public User user { get; set; }
+        public Shop shop { get; set; }
+        public Download download { get; set; }
+        public Pay pay { get; set; }
     }
     
     public class Login {
-        public string host;
-        public string gHost;
-        public string session;
-        public string imageCode;
-        public string messageCode;
-        public string countries;
+        public string host { get; set; }
+        public string gHost { get; set; }
+        public string session { get; set; }
+        public string imageCode { get; set; }
+        public string messageCode { get; set; }
+        public string countries { get; set; }
+        public string token { get; set; }
+        public string clientId { get; set; }
     }
 
     public class User {
-        public string host;
-        public string gHost;
-        public string userInfo;
+        public string host { get; set; }
+        public string gHost { get; set; }
+        public string userInfo { get; set; }
     }
 
     public class Shop {
-        public string host;
-        public string gHost;
-        public string authoritySingle;
-        public string authorityList;
-        public string pluginCategory;
-        public string pluginList;
-        public string pluginDetail;
+        public string host { get; set; }
+        public string gHost { get; set; }
+        public string authoritySingle { get; set; }
+        public string authorityList { get; set; }
+        public string pluginCategory { get; set; }
+        public string pluginList { get; set; }
+        public string pluginDetail { get; set; }
         /// <summary>
-        /// Field names must match the configuration keys exactly, spelling included. tryTrail and
+        /// Property names must match the configuration keys, spelling included. tryTrail and
         /// orderSatus bind only to keys spelled that way.
         /// </summary>
-        public string tryTrail;
-        public string goodsList;
-        public string createOrder;
-        public string orderSatus;
-        public string updateAuthority;
-        public string config;
-        public string notice;
+        public string tryTrail { get; set; }
+        public string goodsList { get; set; }
+        public string createOrder { get; set; }
+        public string orderSatus { get; set; }
+        public string updateAuthority { get; set; }
+        public string config { get; set; }
+        public string notice { get; set; }
     }
     
     public class Download {
-        public string host;
-        public string beta;
-        public string config;
-        public string daemon;
+        public string host { get; set; }
+        public string beta { get; set; }
+        public string config { get; set; }
+        public string daemon { get; set; }
     }
     
     public class Pay {
-        public string host;
-        public string ali;
-        public string wechat;
+        public string host { get; set; }
+        public string ali { get; set; }
+        public string wechat { get; set; }
     }
 }

@@ -15,10 +15,12 @@ namespace torsavia.Service.Implement
         public string ShareMemoryName => "torsavia.daemon.service.livetool.daemon";
     }
 
+    [Inject(LifetimeType.Singleton)]
     public class DanmuSessionFactory : IDanmuSessionFactory, IDisposable
     {
         private readonly ILogger logger;
         private readonly IDaemonDownloadService daemonDownloadService;
+        private readonly IDownloadService downloadService;
         private string app_mutex_name;
         private string exit_eventName;
         private string share_memory_name;
@@ -26,10 +28,11 @@ namespace torsavia.Service.Implement
 
         private bool dispose =false;
 
-        public DanmuSessionFactory(ILoggerProvider loggerProvider, IDaemonDownloadService daemonDownloadService, ICalabashServiceProvider serviceProvider)
+        public DanmuSessionFactory(ILoggerProvider loggerProvider, IDaemonDownloadService daemonDownloadService, IDownloadService downloadService, ICalabashServiceProvider serviceProvider)
         {
             this.logger = loggerProvider.GetLogger("DanmuSessionFactory");
             this.daemonDownloadService = daemonDownloadService;
+            this.downloadService = downloadService;
             var startArgsProvider = serviceProvider.GetService<IDaemonStartupArgumentProvider>();
             // With no provider registered, the fixed default names are used.
             if (startArgsProvider == null)
@@ -66,7 +69,12 @@ namespace torsavia.Service.Implement
 
         private void RunDaemon()
         {
-          
+            if (!DaemonIsRunning)
+            {
+                var paras = $"--app-mutex-name={app_mutex_name} --exit-event-name={exit_eventName} --share-memory-name={share_memory_name}";
+                downloadService.StartExe(DaemonDownloadService.DAEMON_PATH, "daemon.exe", paras);
+            }
+            daemon_ready.Set();
         }
 
         private bool DaemonIsRunning
