@@ -134,7 +134,7 @@ namespace torsavia.Service
                         //if local file lenth == 0, may be happened file lost
                         if (x.Length == 0)
                         {
-                            var tempCefPath = x.FullName.Replace(cefPath, "");
+                            var tempCefPath = x.FullName.Substring(cefPath.Length + 1);
                             var hint = $"CheckCef Local Cef File:{tempCefPath} Length = 0, ";
                             if (cefConfig.Manifest.ContainsKey(tempCefPath))
                             {

@@ -26,10 +26,12 @@ namespace torsavia.Service
         private readonly ICDNService cdnService;
         private readonly IUserConfig userConfig;
         private readonly IMessageBus messageBus;
+        private readonly IShopService shopService;
 
         private const string GrantType_SMS = "sms";                         // 短信验证码授权类型
 
         private string refreshToken;                                        // 当前登录的refreshToken
+        private IEnumerable<Country> countries;                             // 国家区号
         private string LoginPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "torsavia", "login", "token.dat");
 
         #endregion
@@ -39,7 +41,7 @@ namespace torsavia.Service
         /// <summary> 构造函数 </summary>
         public LoginService(ILoggerProvider loggerProvider, IAppHelper appHelper,
             INetworkConfiguration networkConfig, INetworkService networkService,
-            ICDNService cdnService, IUserConfig userConfig, IMessageBus messageBus)
+            ICDNService cdnService, IUserConfig userConfig, IMessageBus messageBus, IShopService shopService)
         {
             logger = loggerProvider.GetLogger(this.GetType().Name);
             this.appHelper = appHelper;
@@ -48,6 +50,7 @@ namespace torsavia.Service
             this.cdnService = cdnService;
             this.userConfig = userConfig;
             this.messageBus = messageBus;
+            this.shopService = shopService;
 
             // 获取国家区号和恢复上次登录
             GetCountries();
@@ -111,8 +114,8 @@ namespace torsavia.Service
 
         public event EventHandler Ready;
 
-        /// <summary> 国家区号 </summary>
-        public IEnumerable<Country> Countries { get; private set; }
+        /// <summary> 国家区号，启动时未获取到则重新请求 </summary>
+        public IEnumerable<Country> Countries => countries ?? RequestCountries();
 
         public string AccessToken { get; private set; }
 
@@ -123,6 +126,8 @@ namespace torsavia.Service
             networkService.SetToken(token);
             appHelper.SaveFile(appHelper.EncryptBase64(refreshToken ?? ""), LoginPath);
             messageBus.Publish<UserLoginSuccess>(new UserLoginSuccess(token));
+            // 登录后按新的授权刷新插件列表
+            shopService.RefreshPluginList();
         }
 
         /// <summary> 注销 </summary>
@@ -161,7 +166,7 @@ namespace torsavia.Service
                     return null;
                 }
 
-                Countries = responseResult.Data;
+                countries = responseResult.Data;
                 return responseResult.Data;
             }
             catch (Exception ex)
