@@ -23,6 +23,9 @@ namespace DanmuServerUpdate
 
         [DllImport("kernel32.dll")]
         public static extern UInt32 WaitForSingleObject(IntPtr hHandle, UInt32 dwMilliseconds);
+
+        [DllImport("kernel32.dll")]
+        public static extern UInt32 WaitForMultipleObjects(UInt32 nCount, IntPtr[] lpHandles, bool bWaitAll, UInt32 dwMilliseconds);
         static string danmu_update_exe_file_name = null;
         static string current_path = null;
         static bool is_debug = false;
@@ -157,8 +160,8 @@ namespace DanmuServerUpdate
             startInfo.ArgumentList.Add("--ready-eventname=" + uguid);
             startInfo.ArgumentList.Add("--pid=" + pid);
 
-            // The log is written here because the wait below may never end, so the write at the
-            // end of Main might not happen.
+            // The log is written here, before the wait below, which lasts as long as the updater
+            // runs without signaling.
             if (is_debug)
             {
                 string logPath = Path.Combine(current_path ?? "", "logs", "host-update.log");
@@ -172,9 +175,9 @@ namespace DanmuServerUpdate
             var process = Process.Start(startInfo);
             if (process != null)
             {
-                // UInt32.MaxValue is INFINITE, so this blocks until the updater sets the event; if
-                // the updater exits without signaling, the launcher never returns.
-                WaitForSingleObject(eventHandle, UInt32.MaxValue);
+                // UInt32.MaxValue is INFINITE, so this blocks until the updater sets the event or
+                // exits, whichever comes first; an updater that dies without signaling ends the wait.
+                WaitForMultipleObjects(2, new[] { eventHandle, process.Handle }, false, UInt32.MaxValue);
             }
         }
     }

@@ -1,7 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using Calabash.App.Common;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using torsavia.Abstract;
 using torsavia.Service;
 using torsavia.Service.Common;
@@ -51,6 +58,35 @@ namespace torsavia.Tests
         }
 
         [Fact]
+        public void CheckCefDownloadsAnEmptyCloudFileAgain()
+        {
+            using (new EnvScope("XDG_CONFIG_HOME", this.temp.Path))
+            using (var server = new HttpListener())
+            {
+                var url = $"http://127.0.0.1:{FreePort.GetAvailablePort()}/";
+                server.Prefixes.Add(url);
+                server.Start();
+                var serve = Task.Run(() =>
+                {
+                    var context = server.GetContext();
+                    context.Response.OutputStream.Write(Encoding.UTF8.GetBytes("cef"));
+                    context.Response.Close();
+                });
+                var cef = Path.Combine(this.temp.Path, "torsavia", "runtime", "cef", "64bit");
+                Directory.CreateDirectory(Path.Combine(cef, "bin"));
+                File.WriteAllBytes(Path.Combine(cef, "bin", "libcef.dll"), new byte[0]);
+                var config = new ZipFileModel();
+                config.Manifest[Path.Combine("bin", "libcef.dll")] = new FileModel { Url = url + "libcef.dll" };
+                var http = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
+                var check = new CheckService(new NullLogs(), null, new DownloadService(new NullLogs(), new NetworkService(http)), new CefConfig(config));
+
+                Assert.True(check.CheckCef(out _));
+                Assert.True(serve.Wait(TestHost.Timeout));
+                Assert.Equal("cef", File.ReadAllText(Path.Combine(cef, "bin", "libcef.dll")));
+            }
+        }
+
+        [Fact]
         public void LocalStorageKeepsAValueAcrossInstances()
         {
             using (new EnvScope("XDG_CONFIG_HOME", this.temp.Path))
@@ -61,5 +97,27 @@ namespace torsavia.Tests
                 Assert.Equal("d-1", value);
             }
         }
+    }
+
+    /// <summary>
+    /// Hands CheckService the CEF manifest that the download server would give.
+    /// </summary>
+    sealed class CefConfig : IPluginConfigService
+    {
+        private readonly ZipFileModel config;
+
+        public CefConfig(ZipFileModel config)
+        {
+            this.config = config;
+        }
+
+        public object GetCefConfig(out List<string> updateFiles)
+        {
+            updateFiles = null;
+            return this.config;
+        }
+
+        public string GetPluginConfigVersion(string pluginId, out string betaVersion) => throw new NotSupportedException();
+        public object GetPluginInstallConfig(string pluginId, bool isBeta, out string errors) => throw new NotSupportedException();
     }
 }

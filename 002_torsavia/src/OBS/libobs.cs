@@ -54,6 +54,9 @@ namespace OBS {
         public static extern void calldata_set_data(IntPtr data, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(UTF8StringMarshaler))] string name, IntPtr _in, nint new_size);
 
         [DllImport(importLibrary, CallingConvention = CallingConvention.Cdecl)]
+        public static extern void bfree(IntPtr ptr);
+
+        [DllImport(importLibrary, CallingConvention = CallingConvention.Cdecl)]
         public static extern void signal_handler_connect_ref(IntPtr handler, [MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(UTF8StringMarshaler))] string signal, signal_callback_t callback, IntPtr data);
 
         [DllImport(importLibrary, CallingConvention = CallingConvention.Cdecl)]

@@ -33,8 +33,13 @@ using Microsoft.Win32;
 			var configure = new AppHostConfigure();
 			var startup_controller = new StartupController();
 
-			// Creates the named mutex from AppHostConfigure and requests initial ownership of it.
-			new Mutex(true, configure.ApplicationMutexName, out _);
+			// Creates the named mutex from AppHostConfigure and requests initial ownership of it; a
+			// second instance finds it taken and exits. The using keeps it alive until Main ends.
+			using var mutex = new Mutex(true, configure.ApplicationMutexName, out var createdNew);
+			if (!createdNew)
+			{
+				return;
+			}
 
 			// The "cef" folder under the application base directory is passed as the environment
 			// path.

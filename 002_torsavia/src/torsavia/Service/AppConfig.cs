@@ -70,6 +70,7 @@ namespace torsavia.Service
             Task.Run(() =>
             {
                 logger.Debug("Start init app config");
+                var raised = false;
                 try
                 {
                     var response = shopService.RequestAppConfig();
@@ -115,11 +116,17 @@ namespace torsavia.Service
                     // IsReady is set before Ready is raised, so handlers that check it see true.
                     // Every path, success or failure, raises Ready once.
                     this.IsReady = true;
+                    raised = true;
                     this.Ready?.Invoke(this, EventArgs.Empty);
                 }
                 catch (System.Exception ex)
                 {
                     logger.Error("InitAppConfig Exception：" + ex.Message);
+                    // A Ready handler that throws leaves the loaded values and raises nothing twice.
+                    if (raised)
+                    {
+                        return;
+                    }
                     // Replaces anything assigned before the failure, so a partly read reply never
                     // leaves mixed values.
                     ResetData();

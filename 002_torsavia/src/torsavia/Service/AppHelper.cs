@@ -191,7 +191,12 @@ namespace torsavia.Service
         {
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
-                window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+                // The working area is in pixels; dividing by the screen scale gives WPF units.
+                var scale = GetScreenScale();
+                var area = screen.WorkingArea;
+                window.WindowStartupLocation = WindowStartupLocation.Manual;
+                window.Left = (area.Left + area.Width / 2) / scale - window.Width / 2;
+                window.Top = (area.Top + area.Height / 2) / scale - window.Height / 2;
             });
         }
         public string SerializeObject(object obj)
@@ -304,7 +309,7 @@ namespace torsavia.Service
                     return -1;
                 }
 
-                Process proc = new Process();
+                using Process proc = new Process();
                 var startInfo = proc.StartInfo;
                 startInfo.UseShellExecute = true;
                 startInfo.FileName = "cmd.exe";
@@ -372,8 +377,9 @@ namespace torsavia.Service
                 arguments.ToList().ForEach(x => startInfo.ArgumentList.Add(x));
                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 startInfo.CreateNoWindow = true;
-                startInfo.UseShellExecute = false;
-                var process = Process.Start(startInfo);
+                // The Runas verb takes effect only through the shell.
+                startInfo.UseShellExecute = !string.IsNullOrEmpty(startInfo.Verb);
+                using var process = Process.Start(startInfo);
                 //wait process to finish
                 process.WaitForExit();
                 //get process exit code.
@@ -391,9 +397,10 @@ namespace torsavia.Service
         {
             try
             {
+                using var ownClient = client == null ? new HttpClient() : null;
                 if (client == null)
                 {
-                    client = new HttpClient();
+                    client = ownClient;
                 }
 
                 string msg = "";
@@ -422,9 +429,10 @@ namespace torsavia.Service
         {
             try
             {
+                using var ownClient = client == null ? new HttpClient() : null;
                 if (client == null)
                 {
-                    client = new HttpClient();
+                    client = ownClient;
                 }
                 string msg = "";
                 int retryTimes = 3;

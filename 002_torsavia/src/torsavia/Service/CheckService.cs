@@ -201,11 +201,11 @@ namespace torsavia.Service
                             if (process != null)
                             {
                                 logger.Debug($"CheckCef Get Process Name:{process.ProcessName} Id:{process.Id}, Try Kill");
-                                 //must get main module path before kill
-                                // please see: https://github.com/dotnet/runtime/issues/35599
-                                processPath.Add(process.MainModule.FileName);
                                 try
                                 {
+                                    //must get main module path before kill
+                                    // please see: https://github.com/dotnet/runtime/issues/35599
+                                    processPath.Add(process.MainModule.FileName);
                                     //Kill Process
                                     logger.Debug($"CheckCef Run CMD To Kill Process Id:{process.Id}");
                                     var args = new List<string>() { "taskkill", "/f", "/t", "/pid"};

@@ -242,7 +242,8 @@ namespace torsavia.Service
                     {
                     }
                 }
-                processes.ForEach(p => { p.Kill(); });
+                // Kill only starts the termination; the files are deleted after the process is gone.
+                processes.ForEach(p => { p.Kill(); p.WaitForExit(); });
 
                 return true;
             }

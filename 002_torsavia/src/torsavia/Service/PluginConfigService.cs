@@ -78,8 +78,8 @@ namespace torsavia.Service
         }
 
         /// <summary>
-        /// Returns null when the request or parsing throws. A non-success status returns an empty
-        /// dictionary with host "", which still replaces the held list and host in InitConfig.
+        /// Returns null when the request or parsing throws, or the status is not a success, so
+        /// InitConfig keeps the list and host it holds.
         /// </summary>
         private Dictionary<string, string> GetPluginVersionConfig(string url,out string host)
         {
@@ -107,6 +107,10 @@ namespace torsavia.Service
                             // ones.
                             dict.TryAdd(key, value);
                         }
+                    }
+                    else
+                    {
+                        return null;
                     }
 
                     return dict;

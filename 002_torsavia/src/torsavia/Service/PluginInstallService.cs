@@ -359,7 +359,7 @@ namespace torsavia.Service
                         // 对应的拷备目录
                         var targetFilePath = Path.Combine(hostPath, attachInfo.Category, flieName);
                         // 执行目录
-                        var batProgram = Path.Combine(targetFilePath, attachInfo.Install);
+                        var batProgram = Path.Combine(targetFilePath, attachInfo.Install ?? "");
                         if (string.IsNullOrEmpty(attachInfo.Install))
                         {
                             batProgram = "";
@@ -620,7 +620,7 @@ namespace torsavia.Service
                 {
                     var fileName = file.FullName;
                     var targetFile = file.FullName.Replace(sourceFolderPath, targetFolderPath);
-                    var targetDir = targetFile.Replace(file.Name, "");
+                    var targetDir = Path.GetDirectoryName(targetFile);
                     if (!Directory.Exists(targetDir))
                     {
                         if (!downloadService.CreateNewDirectory(targetDir))

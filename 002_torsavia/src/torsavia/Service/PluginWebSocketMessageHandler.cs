@@ -63,6 +63,7 @@ namespace torsavia.Service
             }
             catch (Exception ex)
             {
+                logger.Error($"plugin client:{client.Id} message handling failed: {ex.Message}");
             }
         }
 

@@ -153,7 +153,7 @@ namespace torsavia.Service
                 if (!downloadService.DownloadFile(config.ZipUrl, filePath))
                 {
                     // 清空文件
-                    downloadService.ClearFile(unzipPath);
+                    downloadService.ClearFile(targetFolder);
                     errors = GetErrorTip("软件安装包下载失败，请检查网络");
                     return false;
                 }

@@ -75,7 +75,8 @@ namespace torsavia.Service
         public void StartSoftware(string pluginId,bool needParas=false)
         {
             softwareConfigDict.TryGetValue(pluginId, out var config);
-            if (config == null)
+            // A config fetched from the server has no InstalledPath until IsSoftwareInstalled finds it.
+            if (config == null || string.IsNullOrEmpty(config.InstalledPath))
             {
                 return;
             }
@@ -211,10 +212,12 @@ namespace torsavia.Service
                     di.Create();
                     File.SetAttributes(di.FullName,FileAttributes.Normal);
                 }
-                AutoResetEvent download_result = new AutoResetEvent(false);
-                WebClient wc = new WebClient();
+                using AutoResetEvent download_result = new AutoResetEvent(false);
+                using WebClient wc = new WebClient();
+                Exception download_error = null;
                 wc.DownloadFileCompleted += (o, e) =>
                 {
+                    download_error = e.Error;
                     System.Threading.Thread.Sleep(1000);
                     download_result.Set();
                 };
@@ -224,6 +227,11 @@ namespace torsavia.Service
                 };
                 wc.DownloadFileAsync(new Uri(fileUrl), fileSavedPath);
                 download_result.WaitOne();
+                if (download_error != null)
+                {
+                    logger.Error("DownloadFile Exception:" + download_error.Message);
+                    return false;
+                }
 
                 return true;
             }

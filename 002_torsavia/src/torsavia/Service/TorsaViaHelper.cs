@@ -394,7 +394,7 @@ namespace torsavia.Service
             {
                 IntPtr signalHandler = IntPtr.Zero;
                 // Waits 500 ms before notifying plugins of login. Any failure during the call is
-                // swallowed, so the caller never learns whether plugins were told.
+                // logged, not passed to the caller.
                 Thread.Sleep(500);
                 try
                 {
@@ -411,8 +411,9 @@ namespace torsavia.Service
                     proc_handler_call(signalHandler, "plugin_user_login", calldataPtr);
                     Marshal.FreeHGlobal(calldataPtr);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    logger.Error("PublishUserLogin Exception:" + e.Message);
                 }
             });
         }
@@ -425,7 +426,7 @@ namespace torsavia.Service
             Task.Run(() =>
             {
                 IntPtr signalHandler = IntPtr.Zero;
-                // Same 500 ms delay and empty calldata as login. Exceptions are swallowed.
+                // Same 500 ms delay and empty calldata as login. Exceptions are logged.
                 Thread.Sleep(500);
                 try
                 {
@@ -439,8 +440,9 @@ namespace torsavia.Service
                     proc_handler_call(signalHandler, "plugin_user_logout", calldataPtr);
                     Marshal.FreeHGlobal(calldataPtr);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    logger.Error("PublishUserLogout Exception:" + e.Message);
                 }
             });
         }
@@ -467,8 +469,9 @@ namespace torsavia.Service
                     proc_handler_call(signalHandler, "plugin_user_info_change", calldataPtr);
                     Marshal.FreeHGlobal(calldataPtr);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    logger.Error("PublishUserInfoChanged Exception:" + e.Message);
                 }
             });
         }
@@ -478,7 +481,7 @@ namespace torsavia.Service
             {
                 return;
             }
-            // Runs with no delay and empty calldata. Exceptions are swallowed.
+            // Runs with no delay and empty calldata. Exceptions are logged.
             Task.Run(() =>
             {
                 IntPtr signalHandler = IntPtr.Zero;
@@ -494,8 +497,9 @@ namespace torsavia.Service
                     proc_handler_call(signalHandler, "plugin_user_authority_change", calldataPtr);
                     Marshal.FreeHGlobal(calldataPtr);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    logger.Error("PublishUserAuthorityChanged Exception:" + e.Message);
                 }
             });
         }
@@ -557,13 +561,14 @@ namespace torsavia.Service
                         string path = obs_get_module_binary_path.Invoke(module);
                         if (!string.IsNullOrEmpty(path))
                         {
-                            path = path.ToLower();
+                            // Slashes become backslashes first, so the folder check also
+                            // matches paths written with forward slashes.
+                            path = path.ToLower().Replace("/", "\\");
                             if (path.Contains(pluginSavePath))
                             {
                                 // Derives the module name from the file name without its
                                 // extension. For example, "c:\...\torsavia\plugins\foo.dll" gives
                                 // "foo".
-                                path = path.Replace("/", "\\");
                                 int nameStartIndex = path.LastIndexOf("\\") + 1;
                                 int nameEndIndex = path.LastIndexOf(".");
                                 string module_name = path.Substring(nameStartIndex, nameEndIndex - nameStartIndex);
@@ -710,8 +715,10 @@ namespace torsavia.Service
                 _calldata_set_string.Invoke(calldataPtr, "module_name", plugin_id);
                 calldata_set_data(calldataPtr, "show_window", ctrl_ptr, Marshal.SizeOf<byte>());
                 proc_handler_call(signalhandler, "plugin_module_require_start_console", calldataPtr);
-                // Both buffers are freed only after proc_handler_call returns, so the handler must
-                // copy anything it keeps.
+                // Both buffers, and the stack that setting the values allocated (calldata_free),
+                // are freed only after proc_handler_call returns, so the handler must copy
+                // anything it keeps.
+                bfree(Marshal.PtrToStructure<calldata>(calldataPtr).stack);
                 Marshal.FreeHGlobal(ctrl_ptr);
                 Marshal.FreeHGlobal(calldataPtr);
             }

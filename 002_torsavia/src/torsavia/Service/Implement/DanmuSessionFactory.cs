@@ -122,15 +122,22 @@ namespace torsavia.Service.Implement
                     // Signals the daemon to exit, then waits up to 10 s for it to let go of its
                     // mutex.
                     exit_event.Set();
+                    exit_event.Dispose();
                 }
                 try
                 {
-                    mutex.WaitOne(10000);
-                    mutex.ReleaseMutex();
+                    // Released only when the wait got it; the handle is closed either way.
+                    if (mutex.WaitOne(10000))
+                    {
+                        mutex.ReleaseMutex();
+                    }
+                }
+                catch { }
+                finally
+                {
                     mutex.Dispose();
                     mutex.Close();
                 }
-                catch { }
             }
         }
     }

@@ -69,7 +69,7 @@ namespace torsavia.Service.Implement
                             var val = item.Value;
                             // Each attachment's script path is category/key/Uninstall under
                             // hostPath; with no Uninstall value an empty path goes to RunBat.
-                            var unisntallPath = Path.Combine(hostPath, val.Category, key, val.Uninstall);
+                            var unisntallPath = Path.Combine(hostPath, val.Category, key, val.Uninstall ?? "");
 
                             if (string.IsNullOrEmpty(val.Uninstall))
                             {

@@ -66,10 +66,8 @@ namespace torsavia.Service.Implement
                                 foreach (var mItem in item.Modules)
                                 {
                                     var pluginId = mItem.Key;
-                                    // Dictionary.Add throws on a module that appears under two
-                                    // plugins; the catch then stops loading, leaving the table
-                                    // partly filled.
-                                    mItem.Value.ForEach(x => { moduleConfigures.Add(x, pluginId); });
+                                    // A module that appears under two plugins keeps the first.
+                                    mItem.Value.ForEach(x => { moduleConfigures.TryAdd(x, pluginId); });
                                 }
                             }
                         }
@@ -241,7 +239,7 @@ namespace torsavia.Service.Implement
             try
             {
                 string lastError = "";
-                var client = new HttpClient();
+                using var client = new HttpClient();
 
                 // Milliseconds since 1970 measured from local time, not UTC, so the value is off
                 // by the machine's UTC offset.
@@ -262,7 +260,7 @@ namespace torsavia.Service.Implement
                     // New content for each attempt, since HttpClient disposes request content once
                     // it is sent.
                     HttpContent hc = new StringContent(paramJson, System.Text.Encoding.UTF8, "application/json");
-                    var response = client.PostAsync(url, hc).Result;
+                    using var response = client.PostAsync(url, hc).Result;
                     if (response.IsSuccessStatusCode)
                     {
                         return  response.Content.ReadAsStringAsync().Result;

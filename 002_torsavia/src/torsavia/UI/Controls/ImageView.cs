@@ -15,22 +15,20 @@ namespace torsavia.UI.Controls
         #region Variables
 
         /// <summary>
-        /// The fourth argument is a validate callback, not a change callback. It runs before each
-        /// value is stored and must return true for the value to be accepted.
+        /// The change callback hands each new value to the ImageView it was set on.
         /// </summary>
         public static readonly DependencyProperty DataSourceProperty =
-            DependencyProperty.Register("DataSource", typeof(IEnumerable), typeof(ImageView), null,
-                OnDataSourcePropertyChanged);
+            DependencyProperty.Register("DataSource", typeof(IEnumerable), typeof(ImageView),
+                new PropertyMetadata(null, (d, e) => ((ImageView)d).OnDataSourcePropertyChanged(e.NewValue)));
 
         /// <summary>
-        /// Static, so every ImageView shares one image list, index and set of template parts; the
-        /// template applied last wins.
+        /// Each ImageView keeps its own image list, index and template parts.
         /// </summary>
-        private static List<string> _imgSources;
-        private static int _currentIndex = 0;
-        private static Image _prevButton;
-        private static Image _nextButton;
-        private static Image _currentImage;
+        private List<string> _imgSources;
+        private int _currentIndex = 0;
+        private Image _prevButton;
+        private Image _nextButton;
+        private Image _currentImage;
 
         #endregion
 
@@ -64,6 +62,8 @@ namespace torsavia.UI.Controls
                 _nextButton.MouseLeftButtonDown += NextButton_MouseLeftButtonDown;
             }
 
+            // A DataSource set before the template existed is shown now.
+            OnDataSourcePropertyChanged(DataSource);
             base.OnApplyTemplate();
         }
 
@@ -72,6 +72,10 @@ namespace torsavia.UI.Controls
         /// </summary>
         private void PrevButton_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            if (_imgSources == null || _imgSources.Count == 0)
+            {
+                return;
+            }
             _currentIndex--;
             if (_currentIndex < 0) 
             {
@@ -81,6 +85,10 @@ namespace torsavia.UI.Controls
         }
         private void NextButton_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            if (_imgSources == null || _imgSources.Count == 0)
+            {
+                return;
+            }
             // Wraps forward: with three images, index 2 becomes 0.
             _currentIndex = (_currentIndex + 1) % _imgSources.Count;
             LoadCurrentImage();
@@ -100,7 +108,7 @@ namespace torsavia.UI.Controls
         /// 当DataSource改变时，重新加载图片集合
         /// </summary>
         /// <param name="value">新的数据源</param>
-        private static bool OnDataSourcePropertyChanged(object value)
+        private void OnDataSourcePropertyChanged(object value)
         {            
             if (value != null)
             {                
@@ -113,10 +121,9 @@ namespace torsavia.UI.Controls
                 if (_prevButton != null) _prevButton.Visibility = visible;
                 if (_nextButton != null) _nextButton.Visibility = visible;
             }
-            return true;
         }
 
-        private static void LoadCurrentImage()
+        private void LoadCurrentImage()
         {
             // Returns quietly before the template is applied or when there are no images.
             if (_imgSources == null || _imgSources.Count == 0 || _currentImage == null)

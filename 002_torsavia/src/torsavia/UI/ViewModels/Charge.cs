@@ -146,12 +146,13 @@ namespace torsavia.UI.ViewModels
             TriggerPropertyChanged("CurrentGoods");
         }
         /// <summary>
-        /// With no goods selected the old ExpireDate text stays on screen.
+        /// With no goods selected the price is cleared, but the old ExpireDate text stays on screen.
         /// </summary>
         void UpdateExpireInfo()
         {
             if (currentGoods == null)
             {
+                TriggerPropertyChanged("Price");
                 return;
             }
             List<string> expireList = new List<string>();

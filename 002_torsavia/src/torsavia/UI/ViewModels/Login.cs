@@ -127,8 +127,7 @@ namespace torsavia.UI.ViewModels
                 var countries = loginService.Countries;
 
                 // A null or empty list counts as a failure, and SelectedCountry stays unset.
-                // CheckRequest reads selectedCountry.Code, so login and SMS requests need a
-                // country to be selected first.
+                // CheckRequest then refuses login and SMS requests until a country is selected.
                 if (countries != null && countries.Count() != 0)
                 {
                     Countries = countries;
@@ -429,6 +428,13 @@ namespace torsavia.UI.ViewModels
             if (string.IsNullOrWhiteSpace(phoneNumber))
             {
                 ShowMessage("手机号不能为空！");
+                return false;
+            }
+
+            // With no country loaded there is no code to send.
+            if (selectedCountry == null)
+            {
+                ShowMessage("国家区号获取失败，请检查网络连接，例如关闭加速器、代理等。");
                 return false;
             }
 

@@ -26,11 +26,11 @@ namespace torsavia.Service.Implement.WebSocket.Bridge
         protected abstract IReadOnlyDictionary<string, filter_target> RouteRules { get; }
 
         /// <summary>
-        /// Guarded by lock_obj for adding, removing and routing. GetRegister and SendRegisterList
-        /// read it without the lock.
+        /// Guarded by lock_obj for adding, removing and routing. Clients hands out a copy taken
+        /// under the lock, so GetRegister and SendRegisterList read it while others change it.
         /// </summary>
         private readonly HashSet<WebSocketBridgeEndpoint> _clients = new HashSet<WebSocketBridgeEndpoint>();
-        protected IEnumerable<WebSocketBridgeEndpoint> Clients => _clients;
+        protected IEnumerable<WebSocketBridgeEndpoint> Clients { get { lock (lock_obj) { return _clients.ToList(); } } }
 
         private readonly object lock_obj = new object();
 

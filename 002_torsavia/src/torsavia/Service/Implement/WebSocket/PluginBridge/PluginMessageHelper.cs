@@ -127,7 +127,7 @@ namespace torsavia.Service.Implement.WebSocket.PluginBridge
         {
             request = null;
 
-            if (!TryConvertToPackage(buffer, msgType, out string cmd, out JObject package))
+            if (!TryConvertToPackage(buffer, msgType, out string cmd, out JObject package) || cmd != regist_command)
                 return false;
 
             // Role matching is case-insensitive on the key and, after lowering, on the value.
